@@ -1,0 +1,91 @@
+using System.IO;
+using System.Text.Json;
+
+namespace OTClientLauncher;
+
+public static class LauncherConfigService
+{
+    public const string ConfigFileName = "launcher_config.json";
+    public const string DefaultManifestUrl = "http://203.0.113.10/launcher/manifest.json";
+    public const string DefaultLauncherUrl = "http://203.0.113.10/launcher/rennovia-launcher.exe";
+    public const string DefaultLauncherHashUrl = "http://203.0.113.10/launcher/rennovia-launcher.exe.sha256";
+    public static string DefaultClientRoot => Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        "Rennovia",
+        "client");
+
+    private static readonly JsonSerializerOptions JsonOptions = new()
+    {
+        PropertyNameCaseInsensitive = true,
+        WriteIndented = true
+    };
+
+    public static string GetLauncherStateRoot()
+    {
+        return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Rennovia", "launcher");
+    }
+
+    public static string GetConfigPath()
+    {
+        return Path.Combine(GetLauncherStateRoot(), ConfigFileName);
+    }
+
+    public static LauncherConfig LoadOrCreate()
+    {
+        var path = GetConfigPath();
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+
+        if (!File.Exists(path))
+        {
+            var config = CreateDefaultConfig();
+            File.WriteAllText(path, JsonSerializer.Serialize(config, JsonOptions));
+            return config;
+        }
+
+        var config2 = JsonSerializer.Deserialize<LauncherConfig>(File.ReadAllText(path), JsonOptions);
+        if (config2 is null)
+        {
+            throw new InvalidDataException("launcher_config.json is empty or invalid.");
+        }
+
+        Normalize(config2);
+        return config2;
+    }
+
+    private static LauncherConfig CreateDefaultConfig()
+    {
+        return new LauncherConfig
+        {
+            ManifestUrl = DefaultManifestUrl,
+            LauncherUrl = DefaultLauncherUrl,
+            LauncherHashUrl = DefaultLauncherHashUrl,
+            AllowLauncherSelfUpdate = true,
+            AllowInsecureHttp = true,
+            ClientRoot = DefaultClientRoot,
+            AllowManifestRecheckOnPlay = true
+        };
+    }
+
+    private static void Normalize(LauncherConfig config)
+    {
+        if (string.IsNullOrWhiteSpace(config.ManifestUrl))
+        {
+            config.ManifestUrl = DefaultManifestUrl;
+        }
+
+        if (string.IsNullOrWhiteSpace(config.LauncherUrl))
+        {
+            config.LauncherUrl = DefaultLauncherUrl;
+        }
+
+        if (string.IsNullOrWhiteSpace(config.LauncherHashUrl))
+        {
+            config.LauncherHashUrl = DefaultLauncherHashUrl;
+        }
+
+        if (string.IsNullOrWhiteSpace(config.ClientRoot) || config.ClientRoot == ".")
+        {
+            config.ClientRoot = DefaultClientRoot;
+        }
+    }
+}
