@@ -91,7 +91,7 @@ public partial class App : Application
                     logger.Info($"Headless install done. Version: {installResult.Manifest.Version}, checked: {installResult.CheckedFiles}, repaired: {installResult.DownloadedFiles}, removed obsolete: {installResult.DeletedObsoletePaths}");
                     return 0;
                 case "repair":
-                    var repairResult = await updateService.CheckAndUpdateAsync(progress);
+                    var repairResult = await updateService.CheckAndUpdateAsync(progress, repair: true);
                     logger.Info($"Headless repair done. Version: {repairResult.Manifest.Version}, checked: {repairResult.CheckedFiles}, downloaded: {repairResult.DownloadedFiles}, removed obsolete: {repairResult.DeletedObsoletePaths}");
                     return 0;
                 default:

@@ -135,6 +135,13 @@ namespace OTClientLauncher
         public bool InstalledFromPackage { get; init; }
     }
 
+    public sealed class LauncherSelfUpdateCheck
+    {
+        public bool UpdateAvailable { get; init; }
+        public string DownloadedPath { get; init; } = "";
+        public string LauncherPath { get; init; } = "";
+    }
+
     public sealed class UpdatePlanResult
     {
         public required Manifest Manifest { get; init; }

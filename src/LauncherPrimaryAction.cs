@@ -11,4 +11,5 @@ enum LauncherPrimaryAction
     Install,
     Update,
     Play,
+    Checking,
 }
