@@ -14,7 +14,7 @@ public static class LauncherConfigService
         "Rennovia",
         "client");
 
-    private static readonly JsonSerializerOptions JsonOptions = new()
+    internal static readonly JsonSerializerOptions JsonOptions = new()
     {
         PropertyNameCaseInsensitive = true,
         WriteIndented = true

@@ -11,12 +11,6 @@ public sealed class UpdateService
 {
     private const string StateFileName = "client_state.json";
 
-    private static readonly JsonSerializerOptions JsonOptions = new()
-    {
-        PropertyNameCaseInsensitive = true,
-        WriteIndented = true
-    };
-
     private readonly HttpClient _httpClient;
     private readonly LauncherConfig _config;
     private readonly LauncherLogger _logger;
@@ -145,7 +139,7 @@ public sealed class UpdateService
         progress.Report(new UpdateProgress { Status = "Downloading manifest..." });
         var manifestUri = PathSecurity.ValidateDownloadUrl(_config.ManifestUrl, "manifestUrl", _config.AllowInsecureHttp);
         var bytes = await _httpClient.GetByteArrayAsync(manifestUri, cancellationToken);
-        var manifest = JsonSerializer.Deserialize<Manifest>(bytes, JsonOptions)
+        var manifest = JsonSerializer.Deserialize<Manifest>(bytes, LauncherConfigService.JsonOptions)
             ?? throw new InvalidDataException("manifest.json is empty or invalid.");
 
         var packages = manifest.BootstrapPackages.ToList();
@@ -298,7 +292,7 @@ public sealed class UpdateService
 
         try
         {
-            var state = JsonSerializer.Deserialize<ClientState>(File.ReadAllText(path), JsonOptions);
+            var state = JsonSerializer.Deserialize<ClientState>(File.ReadAllText(path), LauncherConfigService.JsonOptions);
             return string.Equals(state?.ClientRoot, ClientRoot, StringComparison.OrdinalIgnoreCase) ? state : null;
         }
         catch (JsonException ex)
@@ -313,7 +307,7 @@ public sealed class UpdateService
         var root = LauncherConfigService.GetLauncherStateRoot();
         Directory.CreateDirectory(root);
         plan.State.VerifiedAtUtc = DateTime.UtcNow;
-        File.WriteAllText(Path.Combine(root, StateFileName), JsonSerializer.Serialize(plan.State, JsonOptions));
+        File.WriteAllText(Path.Combine(root, StateFileName), JsonSerializer.Serialize(plan.State, LauncherConfigService.JsonOptions));
     }
 
     private string CreateTempPath()
