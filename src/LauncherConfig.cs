@@ -9,19 +9,19 @@ namespace OTClientLauncher
     public sealed class LauncherConfig
     {
         [JsonPropertyName("manifestUrl")]
-        public string ManifestUrl { get; set; } = "http://203.0.113.10/launcher/manifest.json";
+        public string ManifestUrl { get; set; } = "https://203.0.113.10/launcher/manifest.json";
 
         [JsonPropertyName("launcherUrl")]
-        public string LauncherUrl { get; set; } = "http://203.0.113.10/launcher/rennovia-launcher.exe";
+        public string LauncherUrl { get; set; } = "https://203.0.113.10/launcher/rennovia-launcher.exe";
 
         [JsonPropertyName("launcherHashUrl")]
-        public string LauncherHashUrl { get; set; } = "http://203.0.113.10/launcher/rennovia-launcher.exe.sha256";
+        public string LauncherHashUrl { get; set; } = "https://203.0.113.10/launcher/rennovia-launcher.exe.sha256";
 
         [JsonPropertyName("allowLauncherSelfUpdate")]
         public bool AllowLauncherSelfUpdate { get; set; } = true;
 
         [JsonPropertyName("allowInsecureHttp")]
-        public bool AllowInsecureHttp { get; set; } = true;
+        public bool AllowInsecureHttp { get; set; } = false;
 
         [JsonPropertyName("clientRoot")]
         public string ClientRoot { get; set; } = LauncherConfigService.DefaultClientRoot;

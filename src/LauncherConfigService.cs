@@ -6,9 +6,9 @@ namespace OTClientLauncher;
 public static class LauncherConfigService
 {
     public const string ConfigFileName = "launcher_config.json";
-    public const string DefaultManifestUrl = "http://203.0.113.10/launcher/manifest.json";
-    public const string DefaultLauncherUrl = "http://203.0.113.10/launcher/rennovia-launcher.exe";
-    public const string DefaultLauncherHashUrl = "http://203.0.113.10/launcher/rennovia-launcher.exe.sha256";
+    public const string DefaultManifestUrl = "https://203.0.113.10/launcher/manifest.json";
+    public const string DefaultLauncherUrl = "https://203.0.113.10/launcher/rennovia-launcher.exe";
+    public const string DefaultLauncherHashUrl = "https://203.0.113.10/launcher/rennovia-launcher.exe.sha256";
     public static string DefaultClientRoot => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "Rennovia",
@@ -60,7 +60,7 @@ public static class LauncherConfigService
             LauncherUrl = DefaultLauncherUrl,
             LauncherHashUrl = DefaultLauncherHashUrl,
             AllowLauncherSelfUpdate = true,
-            AllowInsecureHttp = true,
+            AllowInsecureHttp = false,
             ClientRoot = DefaultClientRoot,
             AllowManifestRecheckOnPlay = true
         };

@@ -10,7 +10,8 @@ public sealed class LauncherSelfUpdateServiceTests : LauncherTestBase
         var config = new LauncherConfig
         {
             LauncherUrl = BaseUrl + "rennovia-launcher.exe",
-            LauncherHashUrl = BaseUrl + "rennovia-launcher.exe.sha256"
+            LauncherHashUrl = BaseUrl + "rennovia-launcher.exe.sha256",
+            AllowInsecureHttp = true
         };
         return new LauncherSelfUpdateService(HttpClient, config, Logger);
     }

@@ -15,6 +15,10 @@ public sealed class LauncherTests : LauncherTestBase
         Assert.Equal(LauncherConfigService.DefaultManifestUrl, written.GetProperty("manifestUrl").GetString());
         Assert.Equal(LauncherConfigService.DefaultClientRoot, first.ClientRoot);
         Assert.StartsWith(Folder, first.ClientRoot);
+        foreach (var url in new[] { first.ManifestUrl, first.LauncherUrl, first.LauncherHashUrl })
+        {
+            Assert.Equal("https", PathSecurity.ValidateDownloadUrl(url, "url", first.AllowInsecureHttp).Scheme);
+        }
 
         File.WriteAllText(LauncherConfigService.GetConfigPath(), """{ "manifestUrl": " ", "clientRoot": ".", "allowManifestRecheckOnPlay": false }""");
         var later = LauncherConfigService.LoadOrCreate();
@@ -22,6 +26,8 @@ public sealed class LauncherTests : LauncherTestBase
         Assert.Equal(LauncherConfigService.DefaultManifestUrl, later.ManifestUrl);
         Assert.Equal(LauncherConfigService.DefaultClientRoot, later.ClientRoot);
         Assert.False(later.AllowManifestRecheckOnPlay);
+        Assert.False(later.AllowInsecureHttp);
+        Assert.StartsWith("https://", later.LauncherUrl);
     }
 
     [Fact]
