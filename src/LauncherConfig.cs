@@ -9,13 +9,13 @@ namespace OTClientLauncher
     public sealed class LauncherConfig
     {
         [JsonPropertyName("manifestUrl")]
-        public string ManifestUrl { get; set; } = "https://203.0.113.10/launcher/manifest.json";
+        public string ManifestUrl { get; set; } = LauncherConfigService.DefaultManifestUrl;
 
         [JsonPropertyName("launcherUrl")]
-        public string LauncherUrl { get; set; } = "https://203.0.113.10/launcher/rennovia-launcher.exe";
+        public string LauncherUrl { get; set; } = LauncherConfigService.DefaultLauncherUrl;
 
         [JsonPropertyName("launcherHashUrl")]
-        public string LauncherHashUrl { get; set; } = "https://203.0.113.10/launcher/rennovia-launcher.exe.sha256";
+        public string LauncherHashUrl { get; set; } = LauncherConfigService.DefaultLauncherHashUrl;
 
         [JsonPropertyName("allowLauncherSelfUpdate")]
         public bool AllowLauncherSelfUpdate { get; set; } = true;
