@@ -42,14 +42,14 @@ public static class LauncherConfigService
             return config;
         }
 
-        var config2 = JsonSerializer.Deserialize<LauncherConfig>(File.ReadAllText(path), JsonOptions);
-        if (config2 is null)
+        var loadedConfig = JsonSerializer.Deserialize<LauncherConfig>(File.ReadAllText(path), JsonOptions);
+        if (loadedConfig is null)
         {
             throw new InvalidDataException("launcher_config.json is empty or invalid.");
         }
 
-        Normalize(config2);
-        return config2;
+        Normalize(loadedConfig);
+        return loadedConfig;
     }
 
     private static LauncherConfig CreateDefaultConfig()
