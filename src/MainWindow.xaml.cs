@@ -39,8 +39,6 @@ namespace OTClientLauncher
         {
             try
             {
-                string baseDirectory = AppContext.BaseDirectory;
-
                 _config = LauncherConfigService.LoadOrCreate();
 
                 string launcherRoot = LauncherConfigService.GetLauncherStateRoot();
@@ -60,7 +58,7 @@ namespace OTClientLauncher
                     _httpClient,
                     _config,
                     _logger,
-                    baseDirectory);
+                    AppContext.BaseDirectory);
 
                 Directory.CreateDirectory(_updateService.ClientRoot);
 
